@@ -66,6 +66,25 @@ namespace ObneRex
 			Assert.Contains(Convert.ToBase64String(File.ReadAllBytes("order.txt")), mail);
 		}
 
+		[Fact]
+		public void Send_fills_the_site_tokens_during_a_web_request()
+		{
+			// a request as ASP.NET serves it; Mono's System.Web then wants the application's virtual path, nothing more
+			// (the configuration stays App.config)
+			AppDomain.CurrentDomain.SetData(".appVPath", "/");
+			HttpContext.Current = new HttpContext(new HttpRequest("", "http://shop.example.com:8080/orders/submit.aspx", ""), new HttpResponse(TextWriter.Null));
+			try { MsgModule.Send("dan@example.com", "visit"); }
+			finally
+			{
+				HttpContext.Current = null;
+				AppDomain.CurrentDomain.SetData(".appVPath", null);
+			}
+
+			string mail = smtp.Received().Single(m => m.Contains("dan@example.com"));
+			Assert.Contains("Subject: Visit shop.example.com", mail);
+			Assert.Contains("Shop at http://shop.example.com:8080 today.", mail);
+		}
+
 		[Theory]
 		[InlineData("nosuch", "Message with id='nosuch' does not exist. This message was not sent")]
 		[InlineData("empty", "Message with id='empty' has no content (body). This message was not sent")]

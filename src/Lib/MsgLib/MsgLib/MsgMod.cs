@@ -82,7 +82,7 @@ namespace ObneRex
 		private const string tkn_attachments = "attachments";
 		private const string tkn_reply_to = "reply-to";
         // Additional message attributess
-		private const string tkn_notify = "priority";
+		private const string tkn_notify = "notify";
 		private const string tkn_priority = "priority";
 		private const string tkn_format = "format";
 		private const string tkn_plain_format = "text/plain";
@@ -356,7 +356,7 @@ namespace ObneRex
 								 attachments = message.Element(msgXInamespace + tkn_attachments),
 								 reply_to = message.Element(msgXInamespace + tkn_reply_to),
 								 notify = message.Attribute(tkn_notify) == null ? null : message.Attribute(tkn_notify).Value,
-								 priority = message.Attribute(tkn_notify) == null ? null : message.Attribute(tkn_notify).Value,
+								 priority = message.Attribute(tkn_priority) == null ? null : message.Attribute(tkn_priority).Value,
 								 format = message.Attribute(tkn_format) == null ? null : message.Attribute(tkn_format).Value};
 				if ((msgXMessages.Count() == 1) && (msgXMessages.First().body != null)
 					&& ((msgXMessages.First().body.Value.Trim().Length > 0) || (msgXMessages.First().body.HasElements)))
