@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using Xunit;
 
@@ -64,23 +65,49 @@ namespace ObneRex
 			Assert.Contains("Priority: urgent", mail);
 			Assert.Contains("filename=order.txt", mail);
 			Assert.Contains(Convert.ToBase64String(File.ReadAllBytes("order.txt")), mail);
+			// a plain text message has no HTML view
+			Assert.DoesNotContain("text/html", mail);
 		}
 
 		[Fact]
-		public void Send_fills_the_site_tokens_during_a_web_request()
+		public void Send_fills_the_callers_tokens_from_a_template_that_names_no_schema()
+		{
+			File.WriteAllText("NoSchemaXML.xml", File.ReadAllText("TestXML.xml").Replace("xsi:noNamespaceSchemaLocation=\"MsgXML.xsd\"", ""));
+			SetAppSetting("msg_template_file", "NoSchemaXML.xml");
+			try { MsgModule.Send("eve@example.com", "order", "Name", "Eve"); }
+			finally { SetAppSetting("msg_template_file", "TestXML.xml"); }
+			Assert.Contains("Subject: Order from Eve at Test Shop", smtp.Received().Single(m => m.Contains("eve@example.com")));
+		}
+
+		[Fact]
+		public void Send_keeps_each_callers_tokens_when_they_send_at_once()
+		{
+			// a web site serves its requests on many threads at once
+			string[] names = {"Gil", "Hal", "Ivy", "Jon", "Kim", "Lou"};
+			var barrier = new Barrier(names.Length);
+			Task.WaitAll(names.Select(n => Task.Factory.StartNew(() => { barrier.SignalAndWait(); MsgModule.Send(n + "@example.com", "order", "Name", n); },
+				TaskCreationOptions.LongRunning)).ToArray());
+			foreach (string n in names)
+				Assert.Contains("Subject: Order from " + n + " at", smtp.Received().Single(m => m.Contains(n + "@example.com")));
+		}
+
+		[Theory]
+		[InlineData("dan@example.com", "http://shop.example.com:8080/orders/submit.aspx")]
+		[InlineData("fay@example.com", "http://shop.example.com:8080/")]
+		public void Send_fills_the_site_tokens_during_a_web_request(string send_to, string url)
 		{
 			// a request as ASP.NET serves it; Mono's System.Web then wants the application's virtual path, nothing more
 			// (the configuration stays App.config)
 			AppDomain.CurrentDomain.SetData(".appVPath", "/");
-			HttpContext.Current = new HttpContext(new HttpRequest("", "http://shop.example.com:8080/orders/submit.aspx", ""), new HttpResponse(TextWriter.Null));
-			try { MsgModule.Send("dan@example.com", "visit"); }
+			HttpContext.Current = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(TextWriter.Null));
+			try { MsgModule.Send(send_to, "visit"); }
 			finally
 			{
 				HttpContext.Current = null;
 				AppDomain.CurrentDomain.SetData(".appVPath", null);
 			}
 
-			string mail = smtp.Received().Single(m => m.Contains("dan@example.com"));
+			string mail = smtp.Received().Single(m => m.Contains(send_to));
 			Assert.Contains("Subject: Visit shop.example.com", mail);
 			Assert.Contains("Shop at http://shop.example.com:8080 today.", mail);
 		}
@@ -101,18 +128,18 @@ namespace ObneRex
 		public void Send_sends_nothing_unless_send_emails_is_ON()
 		{
 			int before = smtp.Received().Length;
-			SetSendEmails("OFF");
+			SetAppSetting("send_emails", "OFF");
 			try { MsgModule.Send("cid@example.com", "order", "Name", "Cid"); }
-			finally { SetSendEmails("ON"); }
+			finally { SetAppSetting("send_emails", "ON"); }
 			Assert.Equal(before, smtp.Received().Length);
 		}
 
 		// on a web site ConfigurationManager is served by System.Web's configuration system, which HttpRuntime starts;
 		// its AppSettings can be changed in memory (Mono's RefreshSection does nothing, so a saved file is not read again)
-		private static void SetSendEmails(string value)
+		private static void SetAppSetting(string key, string value)
 		{
 			RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
-			ConfigurationManager.AppSettings.Set("send_emails", value);
+			ConfigurationManager.AppSettings.Set(key, value);
 		}
 	}
 }

@@ -119,7 +119,7 @@ namespace ObneRex
 		private const string err_attachment = "unable to attach file '" + param_sub + "'.";
 		private const string default_subject = "Notification from " + tkn_website_domain;
 		
-		private static ListDictionary all_tokens;
+		[ThreadStatic] private static ListDictionary all_tokens;
 		public static void Send(string send_to, string msg_id, params string [] extra_token_pairs)
         {
             // get enabled/disabled status from config file			
@@ -240,8 +240,8 @@ namespace ObneRex
 					}
 				}
 			}
-			EMail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(EMail.Body, null, tkn_plain_format));
-			EMail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(EMail.Body, null, tkn_html_format));
+			if (!EMail.IsBodyHtml) EMail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(EMail.Body, null, tkn_plain_format));
+			else EMail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(EMail.Body, null, tkn_html_format));
 
 			// finally: try to send the e-mail request
 			try 
@@ -262,8 +262,7 @@ namespace ObneRex
 			all_tokens.Add(tkn_time, default_time_format_str);
 			if (HttpContext.Current != null)
 			{
-				int i = HttpContext.Current.Request.Url.AbsoluteUri.IndexOf(HttpContext.Current.Request.Url.AbsolutePath);
-				string scheme_mdn = HttpContext.Current.Request.Url.AbsoluteUri.Remove(i);
+				string scheme_mdn = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
 				all_tokens.Add(tkn_website_url, scheme_mdn);
 				all_tokens.Add(tkn_website_domain, HttpContext.Current.Request.Url.Host);
 			}
@@ -308,7 +307,7 @@ namespace ObneRex
 					from attrib in MsgXMLDoc.Root.Attributes() 
 					where attrib.Name.LocalName == schema_location_tkn 
 					select new {value = attrib.Value} ;
-				string refSchemaFile = nodes.First().value;
+				string refSchemaFile = nodes.Select(n => n.value).FirstOrDefault();
 				if (refSchemaFile != null)
 				{
 					XmlSchemaSet xSchemaSet = new XmlSchemaSet();
