@@ -240,8 +240,7 @@ namespace ObneRex
 					}
 				}
 			}
-			if (!EMail.IsBodyHtml) EMail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(EMail.Body, null, tkn_plain_format));
-			else EMail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(EMail.Body, null, tkn_html_format));
+			EMail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(EMail.Body, null, EMail.IsBodyHtml ? tkn_html_format : tkn_plain_format));
 
 			// finally: try to send the e-mail request
 			try 
