@@ -248,9 +248,9 @@ namespace ObneRex
 				SmtpClient client = new SmtpClient();
 				client.Send(EMail);				
 			} 
-			catch (System.Exception ExpE8)
+			catch (System.Exception ExpSMTP)
 			{				
-				throw new ObneRexException("Send eMail error", ExpE8);
+				throw new ObneRexException("Send eMail error", ExpSMTP);
 			}
 		}
 
