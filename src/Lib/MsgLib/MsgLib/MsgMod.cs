@@ -224,10 +224,8 @@ namespace ObneRex
 			// create and add attachments
 			if (msg.attachments != null && msg.attachments.Value.Trim().Length > 0)
 			{
-				string filename;
-				foreach (string f in msg.attachments.Value.Split(sep, StringSplitOptions.RemoveEmptyEntries))
+				foreach (string filename in msg.attachments.Value.Split(sep, StringSplitOptions.RemoveEmptyEntries))
 				{
-					filename = f;
 					try
 					{
 						EMail.Attachments.Add(
@@ -261,8 +259,7 @@ namespace ObneRex
 			all_tokens.Add(tkn_time, default_time_format_str);
 			if (HttpContext.Current != null)
 			{
-				string scheme_mdn = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
-				all_tokens.Add(tkn_website_url, scheme_mdn);
+				all_tokens.Add(tkn_website_url, HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority));
 				all_tokens.Add(tkn_website_domain, HttpContext.Current.Request.Url.Host);
 			}
 
