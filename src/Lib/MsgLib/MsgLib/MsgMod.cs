@@ -302,8 +302,8 @@ namespace ObneRex
 				var nodes = 
 					from attrib in MsgXMLDoc.Root.Attributes() 
 					where attrib.Name.LocalName == schema_location_tkn 
-					select new {value = attrib.Value} ;
-				string refSchemaFile = nodes.Select(n => n.value).FirstOrDefault();
+					select attrib.Value;
+				string refSchemaFile = nodes.FirstOrDefault();
 				if (refSchemaFile != null)
 				{
 					XmlSchemaSet xSchemaSet = new XmlSchemaSet();
@@ -412,7 +412,7 @@ namespace ObneRex
                 string tkn;
                 foreach (XElement tkn_element in elements)
 				{
-                    tkn = tkn_element.Name.LocalName.ToString();                    
+                    tkn = tkn_element.Name.LocalName;                    
 					if (all_tokens.Contains(tkn)) 
 					{
                         // token is for date-time format, set the value; e.g. date = "d MMM yyyy"
